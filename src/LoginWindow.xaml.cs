@@ -9,7 +9,7 @@ namespace ych
         public string UserRole { get; private set; }
 
         // Строка подключения
-        private readonly string _connString = "Host=db.example;Port=5432;Database=dbwork;Username=selrelia_dp;Password=<password>;";
+        private readonly string _connString = Properties.Settings.Default.ConnectionString;
 
         public LoginWindow()
         {

@@ -9,7 +9,7 @@ namespace ych
     public partial class MainWindow : Window
     {
         private readonly string _userRole;
-        private readonly string _connectionString = "Host=db.example;Port=5432;Database=dbwork;Username=selrelia_dp;Password=<password>;";
+        private readonly string _connectionString = Properties.Settings.Default.ConnectionString;
         private string _currentTable = "";
         private DataTable _dataTable = new DataTable();
 
