@@ -196,7 +196,7 @@ namespace ych
             try
             {
                 // Получаем ID удаляемой записи (предполагаем, что это record_book_id для студентов)
-                object rbId = row["record_book_id"];
+                object rbId = _currentTable == "students" ? row["record_book_id"] : null;
 
                 using (var conn = new NpgsqlConnection(_connectionString))
                 {
@@ -209,10 +209,13 @@ namespace ych
                             // 1. Сначала удаляем все оценки этого студента (Каскадное удаление)
                             // Это требуется, так как record_book_id - ключ, и удалить его нельзя, если есть ссылки
                             string delGrades = "DELETE FROM selrelia_dp.grades WHERE record_book_id = @id";
-                            using (var cmdG = new NpgsqlCommand(delGrades, conn, trans))
+                            if (rbId != null)
                             {
-                                cmdG.Parameters.AddWithValue("id", rbId);
-                                cmdG.ExecuteNonQuery();
+                                using (var cmdG = new NpgsqlCommand(delGrades, conn, trans))
+                                {
+                                    cmdG.Parameters.AddWithValue("id", rbId);
+                                    cmdG.ExecuteNonQuery();
+                                }
                             }
 
                             // 2. Затем удаляем саму запись (студента/предмет/преподавателя)
