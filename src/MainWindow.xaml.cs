@@ -253,7 +253,13 @@ namespace ych
         private void Logout_Click(object s, RoutedEventArgs e)
         {
             var login = new LoginWindow();
-            login.Show();
+            Hide();
+            if (login.ShowDialog() == true)
+            {
+                var mainWindow = new MainWindow(login.UserRole);
+                Application.Current.MainWindow = mainWindow;
+                mainWindow.Show();
+            }
             this.Close();
         }
 
