@@ -161,8 +161,8 @@ namespace ych.Tests
                     JOIN students s ON g.record_book_id = s.record_book_id
                     GROUP BY s.record_book_id, s.last_name, s.first_name
                     ORDER BY средний_балл DESC");
-                Assert.Equal(new[] { "Иванов 3.50", "Петров 3.00" },
-                    avg.Rows.Cast<DataRow>().Select(r => $"{r["фамилия"]} {r["средний_балл"]:0.00}"));
+                Assert.Equal(new[] { ("Иванов", 3.50m), ("Петров", 3.00m) },
+                    avg.Rows.Cast<DataRow>().Select(r => ((string)r["фамилия"], (decimal)r["средний_балл"])));
             }
         }
 
