@@ -3,6 +3,9 @@
 
 CREATE SCHEMA selrelia_dp;
 
+-- crypt() и gen_salt() для хешей паролей
+CREATE EXTENSION IF NOT EXISTS pgcrypto SCHEMA selrelia_dp;
+
 CREATE TABLE selrelia_dp.users (
     login    varchar(50)  PRIMARY KEY,
     password varchar(100) NOT NULL,
@@ -45,8 +48,8 @@ CREATE TABLE selrelia_dp.grades (
     grade          integer NOT NULL
 );
 
--- Пользователи для входа, по одному на роль
+-- Пользователи для входа, по одному на роль; пароль хранится хешем bcrypt
 INSERT INTO selrelia_dp.users (login, password, role) VALUES
-    ('admin',   'admin123',   'admin'),
-    ('teacher', 'teacher123', 'teacher'),
-    ('student', 'student123', 'student');
+    ('admin',   crypt('admin123',   gen_salt('bf')), 'admin'),
+    ('teacher', crypt('teacher123', gen_salt('bf')), 'teacher'),
+    ('student', crypt('student123', gen_salt('bf')), 'student');

@@ -33,7 +33,7 @@ namespace ych
                 {
                     conn.Open();
                     // Проверяем пользователя (в задании таблица users должна быть заполнена)
-                    string sql = "SELECT role FROM selrelia_dp.users WHERE login = @l AND password = @p";
+                    string sql = "SELECT role FROM selrelia_dp.users WHERE login = @l AND password = crypt(@p, password)";
 
                     using (var cmd = new NpgsqlCommand(sql, conn))
                     {

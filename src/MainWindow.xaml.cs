@@ -195,8 +195,8 @@ namespace ych
 
             try
             {
-                // Получаем ID удаляемой записи (предполагаем, что это record_book_id для студентов)
-                object rbId = _currentTable == "students" ? row["record_book_id"] : null;
+                // Получаем ID удаляемой записи (record_book_id для студентов, id для предметов)
+                object rbId = _currentTable == "students" ? row["record_book_id"] : _currentTable == "subjects" ? row["id"] : null;
 
                 using (var conn = new NpgsqlConnection(_connectionString))
                 {
@@ -206,9 +206,9 @@ namespace ych
                     {
                         try
                         {
-                            // 1. Сначала удаляем все оценки этого студента (Каскадное удаление)
+                            // 1. Сначала удаляем все оценки этого студента или предмета (Каскадное удаление)
                             // Это требуется, так как record_book_id - ключ, и удалить его нельзя, если есть ссылки
-                            string delGrades = "DELETE FROM selrelia_dp.grades WHERE record_book_id = @id";
+                            string delGrades = $"DELETE FROM selrelia_dp.grades WHERE {(_currentTable == "students" ? "record_book_id" : "subject_id")} = @id";
                             if (rbId != null)
                             {
                                 using (var cmdG = new NpgsqlCommand(delGrades, conn, trans))
@@ -225,6 +225,8 @@ namespace ych
                             using (var adapter = new NpgsqlDataAdapter($"SELECT * FROM selrelia_dp.{_currentTable} WHERE 1=0", conn))
                             {
                                 adapter.SelectCommand.Transaction = trans;
+                                // Прочие несохранённые правки принимаются только после Commit, иначе откат их потеряет
+                                adapter.AcceptChangesDuringUpdate = false;
                                 using (var builder = new NpgsqlCommandBuilder(adapter))
                                 {
                                     adapter.Update(_dataTable);

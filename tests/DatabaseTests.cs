@@ -70,7 +70,7 @@ namespace ych.Tests
         {
             using (var conn = Open())
             {
-                string sql = "SELECT role FROM selrelia_dp.users WHERE login = @l AND password = @p";
+                string sql = "SELECT role FROM selrelia_dp.users WHERE login = @l AND password = crypt(@p, password)";
                 foreach (var (pass, role) in new[] { ("teacher123", "teacher"), ("wrong", null) })
                 {
                     using (var cmd = new NpgsqlCommand(sql, conn))
@@ -80,6 +80,9 @@ namespace ych.Tests
                         Assert.Equal(role, cmd.ExecuteScalar());
                     }
                 }
+
+                // В базе лежит хеш, а не сам пароль
+                Assert.NotEqual("teacher123", Load(conn, "SELECT password FROM users WHERE login = 'teacher'").Rows[0][0]);
 
                 using (var cmd = new NpgsqlCommand("INSERT INTO selrelia_dp.login_logs (user_role, status, login_time) VALUES (@r, @s, NOW())", conn))
                 {
@@ -166,38 +169,65 @@ namespace ych.Tests
             }
         }
 
-        [Fact]
-        public void DeleteStudentRemovesGradesAndStudent()
+        // MainWindow.DeleteRow: оценки студента или предмета, затем сама строка через CommandBuilder, в одной транзакции
+        private void Delete(NpgsqlConnection conn, string table, DataTable dataTable, DataRow row)
         {
-            using (var conn = Open())
+            object rbId = table == "students" ? row["record_book_id"] : table == "subjects" ? row["id"] : null;
+            try
             {
-                Execute(conn, @"
-                    INSERT INTO groups VALUES ('ИС-21');
-                    INSERT INTO students VALUES (1, 'Иванов', 'Иван', 'ИС-21');
-                    INSERT INTO subjects (title) VALUES ('Математика');
-                    INSERT INTO grades (record_book_id, subject_id, grade) VALUES (1, 1, 5), (1, 1, 4);");
-                DataTable dataTable = Load(conn, "SELECT * FROM students ORDER BY 1");
-                DataRow row = dataTable.Rows[0];
-
-                // MainWindow.DeleteRow
+                // Без Commit транзакция откатывается при Dispose
                 using (var trans = conn.BeginTransaction())
                 {
-                    using (var cmdG = new NpgsqlCommand("DELETE FROM selrelia_dp.grades WHERE record_book_id = @id", conn, trans))
+                    if (rbId != null)
                     {
-                        cmdG.Parameters.AddWithValue("id", row["record_book_id"]);
-                        cmdG.ExecuteNonQuery();
+                        using (var cmdG = new NpgsqlCommand($"DELETE FROM selrelia_dp.grades WHERE {(table == "students" ? "record_book_id" : "subject_id")} = @id", conn, trans))
+                        {
+                            cmdG.Parameters.AddWithValue("id", rbId);
+                            cmdG.ExecuteNonQuery();
+                        }
                     }
                     row.Delete();
-                    using (var adapter = new NpgsqlDataAdapter("SELECT * FROM selrelia_dp.students WHERE 1=0", conn))
+                    using (var adapter = new NpgsqlDataAdapter($"SELECT * FROM selrelia_dp.{table} WHERE 1=0", conn))
                     {
                         adapter.SelectCommand.Transaction = trans;
+                        adapter.AcceptChangesDuringUpdate = false;
                         using (var builder = new NpgsqlCommandBuilder(adapter))
                             adapter.Update(dataTable);
                     }
                     trans.Commit();
+                    dataTable.AcceptChanges();
                 }
+            }
+            catch (PostgresException)
+            {
+                row.RejectChanges();
+            }
+        }
 
-                Assert.Equal(0, Load(conn, "SELECT * FROM students").Rows.Count + Load(conn, "SELECT * FROM grades").Rows.Count);
+        [Fact]
+        public void DeleteRemovesRowWithItsGradesOrKeepsUnsavedEdits()
+        {
+            using (var conn = Open())
+            {
+                Execute(conn, @"
+                    INSERT INTO groups VALUES ('ИС-20'), ('ИС-21');
+                    INSERT INTO students VALUES (1, 'Иванов', 'Иван', 'ИС-21'), (2, 'Петров', 'Пётр', 'ИС-21');
+                    INSERT INTO subjects (title) VALUES ('Математика'), ('Физика');
+                    INSERT INTO grades (record_book_id, subject_id, grade) VALUES (1, 1, 5), (1, 2, 4), (2, 2, 3);");
+
+                // Студент 1 со своими оценками, затем предмет 2 с оценкой студента 2
+                DataTable students = Load(conn, "SELECT * FROM students ORDER BY 1");
+                Delete(conn, "students", students, students.Rows[0]);
+                DataTable subjects = Load(conn, "SELECT * FROM subjects ORDER BY 1");
+                Delete(conn, "subjects", subjects, subjects.Rows[1]);
+                Assert.Equal("1 1 0", $"{Load(conn, "SELECT * FROM students").Rows.Count} {Load(conn, "SELECT * FROM subjects").Rows.Count} {Load(conn, "SELECT * FROM grades").Rows.Count}");
+
+                // Группу со студентами база не даёт удалить; несохранённая правка другой группы остаётся несохранённой
+                DataTable groups = Load(conn, "SELECT * FROM groups ORDER BY 1");
+                groups.Rows[0]["id"] = "ИС-19";
+                Delete(conn, "groups", groups, groups.Rows[1]);
+                Assert.Equal(DataRowState.Modified, groups.Rows[0].RowState);
+                Assert.Equal(2, Load(conn, "SELECT * FROM groups").Rows.Count);
             }
         }
     }

@@ -16,7 +16,7 @@ namespace ych.Properties {
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.SpecialSettingAttribute(global::System.Configuration.SpecialSetting.ConnectionString)]
-        [global::System.Configuration.DefaultSettingValueAttribute("Host=localhost;Port=5432;Database=dbwork;Username=selrelia_dp;Password=selrelia")]
+        [global::System.Configuration.DefaultSettingValueAttribute("Host=localhost;Port=5432;Database=dbwork;Username=selrelia_dp")]
         public string ConnectionString {
             get {
                 return ((string)(this["ConnectionString"]));
