@@ -196,7 +196,7 @@ namespace ych
             try
             {
                 // Получаем ID удаляемой записи (record_book_id для студентов, id для предметов)
-                object rbId = _currentTable == "students" ? row["record_book_id"] : _currentTable == "subjects" ? row["id"] : null;
+                object rowId = _currentTable == "students" ? row["record_book_id"] : _currentTable == "subjects" ? row["id"] : null;
 
                 using (var conn = new NpgsqlConnection(_connectionString))
                 {
@@ -209,11 +209,11 @@ namespace ych
                             // 1. Сначала удаляем все оценки этого студента или предмета (Каскадное удаление)
                             // Это требуется, так как record_book_id - ключ, и удалить его нельзя, если есть ссылки
                             string delGrades = $"DELETE FROM selrelia_dp.grades WHERE {(_currentTable == "students" ? "record_book_id" : "subject_id")} = @id";
-                            if (rbId != null)
+                            if (rowId != null)
                             {
                                 using (var cmdG = new NpgsqlCommand(delGrades, conn, trans))
                                 {
-                                    cmdG.Parameters.AddWithValue("id", rbId);
+                                    cmdG.Parameters.AddWithValue("id", rowId);
                                     cmdG.ExecuteNonQuery();
                                 }
                             }

@@ -172,17 +172,17 @@ namespace ych.Tests
         // MainWindow.DeleteRow: оценки студента или предмета, затем сама строка через CommandBuilder, в одной транзакции
         private void Delete(NpgsqlConnection conn, string table, DataTable dataTable, DataRow row)
         {
-            object rbId = table == "students" ? row["record_book_id"] : table == "subjects" ? row["id"] : null;
+            object rowId = table == "students" ? row["record_book_id"] : table == "subjects" ? row["id"] : null;
             try
             {
                 // Без Commit транзакция откатывается при Dispose
                 using (var trans = conn.BeginTransaction())
                 {
-                    if (rbId != null)
+                    if (rowId != null)
                     {
                         using (var cmdG = new NpgsqlCommand($"DELETE FROM selrelia_dp.grades WHERE {(table == "students" ? "record_book_id" : "subject_id")} = @id", conn, trans))
                         {
-                            cmdG.Parameters.AddWithValue("id", rbId);
+                            cmdG.Parameters.AddWithValue("id", rowId);
                             cmdG.ExecuteNonQuery();
                         }
                     }
